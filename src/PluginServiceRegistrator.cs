@@ -11,7 +11,8 @@ namespace MelvoLia
     {
         public void RegisterServices(IServiceCollection serviceCollection, IServerApplicationHost applicationHost)
         {
-            serviceCollection.AddHostedService<LicenseEntryPoint>();
+            serviceCollection.AddSingleton<LicenseEntryPoint>();
+            serviceCollection.AddHostedService(s => s.GetRequiredService<LicenseEntryPoint>());
             serviceCollection.AddHostedService<UserMenuLink>();
             serviceCollection.AddTransient<IStartupFilter, AccessPathStartupFilter>();
         }

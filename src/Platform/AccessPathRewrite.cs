@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 namespace MelvoLia.Platform
 {
@@ -38,6 +39,14 @@ namespace MelvoLia.Platform
                 return null;
 
             return "rewrite:" + baseUrl.TrimEnd('/') + "/MelvoLia/" + file;
+        }
+
+        /// <summary>
+        /// True when the web root holds a file or folder named <paramref name="slug"/>.
+        /// </summary>
+        public static bool ExistsInWeb(string? webPath, string slug)
+        {
+            return !string.IsNullOrEmpty(webPath) && (Directory.Exists(Path.Combine(webPath, slug)) || File.Exists(Path.Combine(webPath, slug)));
         }
     }
 }

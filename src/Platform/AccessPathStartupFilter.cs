@@ -61,7 +61,7 @@ namespace MelvoLia.Platform
                 path,
                 _config.GetNetworkConfiguration().BaseUrl ?? string.Empty,
                 Branding.Slug(config.AccessSlug),
-                slug => !string.IsNullOrEmpty(webPath) && (Directory.Exists(Path.Combine(webPath, slug)) || File.Exists(Path.Combine(webPath, slug))));
+                slug => AccessPathRewrite.ExistsInWeb(webPath, slug));
 
             if (decision == null)
                 return false;

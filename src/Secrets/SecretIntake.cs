@@ -10,7 +10,7 @@ namespace MelvoLia.Secrets
     /// </summary>
     public static class SecretIntake
     {
-        public static (bool Changed, string Storage) Absorb<TConfig>(TConfig config, SecretStore store,
+        public static (bool Changed, string SetMask) Absorb<TConfig>(TConfig config, SecretStore store,
             IEnumerable<SecretField<TConfig>> fields, string? clear)
         {
             var changed = false;

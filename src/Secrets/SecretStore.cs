@@ -63,7 +63,7 @@ namespace MelvoLia.Secrets
                     aes.Decrypt(blob.AsSpan(0, 12), blob.AsSpan(28), blob.AsSpan(12, 16), ct, Aad(name));
                     return Encoding.UTF8.GetString(ct);
                 }
-                catch (Exception e) when (e is CryptographicException or FormatException or ArgumentException)
+                catch (Exception e) when (e is CryptographicException or FormatException or ArgumentException or OverflowException)
                 {
                     // A changed key file or server id yields a different key, so old values stop
                     // decrypting and must be entered again.
