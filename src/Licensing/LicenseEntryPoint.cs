@@ -114,6 +114,7 @@ namespace MelvoLia.Licensing
             else
             {
                 result = await CallAsync(action, request).ConfigureAwait(false);
+                // An accepted activation stores its key; an accepted deactivation removes it (null).
                 if (result.Status == "ok" && request is PostLicenseActivate or PostLicenseDeactivate)
                     Plugin.Instance?.Secrets?.Set(KeyName, (request as PostLicenseActivate)?.Key.Trim());
             }

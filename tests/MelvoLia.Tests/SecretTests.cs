@@ -1,24 +1,32 @@
 using System.Text.Json;
-using System.Xml.Serialization;
+using JellyfinHost;
+using MediaBrowser.Controller;
+using MelvoLia.Platform;
 using MelvoLia.Secrets;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace MelvoLia.Tests
 {
     public class SecretTests
     {
         [Fact]
-        public async Task PlainSecretFoundAtStartupIsMoved()
+        public async Task UserMenuLinkMovesPlainSecretsAtStart()
         {
-            await using var host = await RunningHost.StartAsync(h =>
+            var data = Directory.CreateTempSubdirectory("melvolia").FullName;
+            var plugin = new Plugin(StandIn<IServerApplicationPaths>.Create(new()
             {
-                var folder = Directory.CreateDirectory(Path.Combine(h.Data, "plugins", "configurations")).FullName;
-                using var file = File.Create(Path.Combine(folder, "MelvoLia.xml"));
-                new XmlSerializer(typeof(PluginConfiguration)).Serialize(file, new PluginConfiguration { TurnstileSecretKey = "plain-secret" });
-            });
+                ["get_PluginsPath"] = _ => data,
+                ["get_PluginConfigurationsPath"] = _ => data,
+            }), new XmlSerializerStandIn());
+            plugin.Configuration.TurnstileSecretKey = "plain-secret";
+            plugin.SaveConfiguration();
 
-            Assert.DoesNotContain("plain-secret", File.ReadAllText(Path.Combine(host.Data, "plugins", "configurations", "MelvoLia.xml")));
-            Assert.Equal("TurnstileSecretKey", Plugin.Instance.Configuration.SecretsSet);
+            await new UserMenuLink(NullLogger<UserMenuLink>.Instance, StandIn<IServerApplicationHost>.Create(new() { ["get_SystemId"] = _ => "server" })).StartAsync(default);
+
+            Assert.DoesNotContain("plain-secret", File.ReadAllText(Path.Combine(data, "MelvoLia.xml")));
+            Assert.Equal("TurnstileSecretKey", plugin.Configuration.SecretsSet);
             Assert.Equal("plain-secret", Plugin.Secret("TurnstileSecretKey"));
+            Directory.Delete(data, true);
         }
 
         [Fact]
