@@ -100,20 +100,11 @@ namespace JellyfinHost
                     ? Results.NotFound()
                     : Results.Stream(stream, page!.EmbeddedResourcePath.EndsWith(".js", StringComparison.Ordinal) ? "application/javascript" : "text/html");
             });
-            app.MapPost("/Users/AuthenticateByName", async (HttpRequest request, SignIn body) =>
+            app.MapPost("/Users/AuthenticateByName", async (SignIn body) =>
             {
-                var info = await sessions.GetAuthorizationInfo(request);
                 try
                 {
-                    return Results.Json(await sessions.AuthenticateNewSession(new AuthenticationRequest
-                    {
-                        Username = body.Username,
-                        Password = body.Pw,
-                        App = info.Client,
-                        AppVersion = info.Version,
-                        DeviceId = info.DeviceId,
-                        DeviceName = info.Device,
-                    }));
+                    return Results.Json(await sessions.AuthenticateNewSession(new AuthenticationRequest { Username = body.Username, Password = body.Pw }));
                 }
                 catch (AuthenticationException)
                 {
