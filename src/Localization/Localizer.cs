@@ -19,7 +19,7 @@ namespace MelvoLia.Localization
         /// </summary>
         internal static void UseCulture(string? culture)
         {
-            _culture = culture == null ? null : new Func<string?>(() => culture);
+            _culture = culture == null ? null : () => culture;
         }
 
         public static bool IsRomanian

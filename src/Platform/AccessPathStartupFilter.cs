@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using MediaBrowser.Controller.Configuration;
 using MediaBrowser.Common.Net;
 using MelvoLia.Core;
@@ -67,7 +66,7 @@ namespace MelvoLia.Platform
                 return false;
             if (decision.StartsWith("redirect:", StringComparison.Ordinal))
             {
-                context.Response.StatusCode = 302;
+                context.Response.StatusCode = StatusCodes.Status302Found;
                 // The query string is kept on redirect.
                 context.Response.Headers.Location = decision.Substring("redirect:".Length) + context.Request.QueryString;
                 return true;

@@ -72,7 +72,7 @@ namespace MelvoLia.Platform
                 var name = Plugin.Instance?.Values().Name ?? "TaldeRo TV";
                 var result = method?.Invoke(null, new object[] { name, Url, "smart_display", false });
                 // Logs only when the call returned true and this is the startup call.
-                if (result is bool placed && placed && !quiet)
+                if (result is true && !quiet)
                     _logger.LogInformation("TaldeRo TV: intrarea „{Name}” din meniul utilizatorului e înregistrată (taldero Server)", name);
             }
             catch (Exception e)
